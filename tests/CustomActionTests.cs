@@ -5,7 +5,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
-using DALRITRO.Console.Setup.VSCustomAction;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace DALRITRO.Console.Setup.VSCustomAction.Tests
@@ -67,7 +67,7 @@ namespace DALRITRO.Console.Setup.VSCustomAction.Tests
             Assert.All(tmps, t => Assert.False(File.Exists(t)));
             Assert.All(kept, k => Assert.True(File.Exists(k)));
             Assert.Matches(@"^\*\*\*MEEConsole\*\*\* \d{4}-\d\d-\d\d \d\d:\d\d:\d\d\.\d{3}: Install Path: "
-                + System.Text.RegularExpressions.Regex.Escape(_install + "/") + "\r?\n$", File.ReadAllText(_log, Encoding.Unicode));
+                + Regex.Escape(_install + "/") + "\r?\n$", File.ReadAllText(_log, Encoding.Unicode));
         }
 
         [Fact]
