@@ -82,6 +82,9 @@ namespace DALRITRO.Console.Setup.VSCustomAction
             Utility.DeleteDirectoryWithNoException(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), String.Format("Draberia\\{0}", "Draberia Enterprise Edition")));
             Utility.DeleteDirectoryWithNoException(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), String.Format("Draberia\\{0}", "Draberia Management Server")));
 
+            if (installpath == null)
+                return;
+
             //Delete Installation Caching files similar to Inno Setup [Files]
             var installstate = Path.Combine(installpath, "DALRITRO.Console.Setup.VSCustomAction.InstallState");
             // Leftover install state is removed so nothing of this action stays in the install

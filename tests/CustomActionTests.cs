@@ -71,16 +71,19 @@ namespace DALRITRO.Console.Setup.VSCustomAction.Tests
         }
 
         [Fact]
-        public void UninstallFailsWithoutTargetdirButNotForAMissingInstallFolder()
+        public void UninstallFailsForAnEmptyTargetdirButNotWithoutOneOrForAMissingInstallFolder()
         {
-            var ex = Assert.Throws<InstallException>(() => NewAction(null, _log).Uninstall(null));
+            var ex = Assert.Throws<InstallException>(() => NewAction("", _log).Uninstall(null));
             var logged = File.ReadAllText(_log, Encoding.Unicode);
-            Assert.Contains("System.ArgumentNullException: " + ex.Message, logged);
+            Assert.Contains("System.ArgumentException: " + ex.Message, logged);
             Assert.Contains(" at ", logged);
 
-            Touch("config", "Draberia", "Draberia Enterprise Edition", "a.cfg");
-            NewAction(Path.Combine(_root, "missing") + "/", _log).Uninstall(null);
-            Assert.False(Directory.Exists(Path.Combine(_config, "Draberia", "Draberia Enterprise Edition")));
+            foreach (var targetdir in new[] { null, Path.Combine(_root, "missing") + "/" })
+            {
+                Touch("config", "Draberia", "Draberia Enterprise Edition", "a.cfg");
+                NewAction(targetdir, _log).Uninstall(null);
+                Assert.False(Directory.Exists(Path.Combine(_config, "Draberia", "Draberia Enterprise Edition")));
+            }
         }
 
         [Fact]
