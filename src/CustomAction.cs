@@ -79,8 +79,8 @@ namespace DALRITRO.Console.Setup.VSCustomAction
         private void ClearDirectory(string installpath)
         {
             //Delete application settings with an approach similar to Inno Setup [UninstallDelete]
-            Utility.DeleteDirectoryWithNoException(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), String.Format("Draberia\\{0}", "Draberia Enterprise Edition")));
-            Utility.DeleteDirectoryWithNoException(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), String.Format("Draberia\\{0}", "Draberia Management Server")));
+            Utility.DeleteDirectoryWithNoException(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Draberia\\Draberia Enterprise Edition"));
+            Utility.DeleteDirectoryWithNoException(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Draberia\\Draberia Management Server"));
 
             if (installpath == null)
                 return;
